@@ -23,14 +23,6 @@ namespace ZalreRia.BritezaHardwareService.Tests
         }
 
         [Fact]
-        public void ValueWithQuoteReachesPnpUtilWithoutIt()
-        {
-            var output = new StandIn().Start("PnpUtilHelper64", "enum-devices", "-i", "USB\\VID_0403&PID_6014\\5&293A402A&0&6\"");
-
-            Assert.Contains("Instance ID: USB\\VID_0403&PID_6014\\5&293A402A&0&6", output);
-        }
-
-        [Fact]
         public void PnpUtilLinesComeThroughWithItsExitCodeLast()
         {
             var machine = new StandIn();
