@@ -302,7 +302,7 @@ namespace ZalreRia.BritezaHardwareService
                     Logger.Error("Path does not exist:" + utilPath);
                 }
 
-                var process = new System.Diagnostics.Process();
+                using var process = new System.Diagnostics.Process();
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 // The sysnative path makes a 32-bit process start the 64-bit cmd.exe. Output and
