@@ -128,46 +128,46 @@ namespace ZalreRia.BritezaHardwareService
             string cmdLine = string.Empty;
             var processRunner = new ProcessRunner("PnpUtil.exe");
 
-            if (obj is AddDriverOptions opt1)
+            if (obj is AddDriverOptions addDriver)
             {
                 // The driver path is quoted so paths with spaces or a wildcard such as *.inf reach
                 // PnpUtil as one argument.
-                cmdLine = $"/add-driver \"{Sanitize(opt1.Driver)}\"";
-                if (opt1.Install) cmdLine += " /install";
-                if (opt1.Reboot) cmdLine += " /reboot";
-                if (opt1.Subdirs) cmdLine += " /subdirs";
+                cmdLine = $"/add-driver \"{Sanitize(addDriver.Driver)}\"";
+                if (addDriver.Install) cmdLine += " /install";
+                if (addDriver.Reboot) cmdLine += " /reboot";
+                if (addDriver.Subdirs) cmdLine += " /subdirs";
             }
-            else if (obj is DeleteDriverOptions opt2)
+            else if (obj is DeleteDriverOptions deleteDriver)
             {
-                cmdLine = $"/delete-driver \"{Sanitize(opt2.Driver)}\"";
-                if (opt2.Uninstall) cmdLine += " /uninstall";
-                if (opt2.Reboot) cmdLine += " /reboot";
-                if (opt2.Force) cmdLine += " /force";
+                cmdLine = $"/delete-driver \"{Sanitize(deleteDriver.Driver)}\"";
+                if (deleteDriver.Uninstall) cmdLine += " /uninstall";
+                if (deleteDriver.Reboot) cmdLine += " /reboot";
+                if (deleteDriver.Force) cmdLine += " /force";
 
             }
-            else if (obj is EnumDriversOptions opt3)
+            else if (obj is EnumDriversOptions)
             {
-                cmdLine = $"/enum-drivers";
+                cmdLine = "/enum-drivers";
             }
-            else if (obj is EnumDevicesOptions opt4)
+            else if (obj is EnumDevicesOptions enumDevices)
             {
-                cmdLine = $"/enum-devices";
-                if (opt4.Connected) cmdLine += " /connected";
-                if (opt4.Disconnected) cmdLine += " /disconnected";
+                cmdLine = "/enum-devices";
+                if (enumDevices.Connected) cmdLine += " /connected";
+                if (enumDevices.Disconnected) cmdLine += " /disconnected";
                 // Value options are appended only when non-empty, so an empty string never
                 // produces a bare switch without its argument.
-                if (!string.IsNullOrEmpty(opt4.InstanceId)) cmdLine += $" /instanceid \"{Sanitize(opt4.InstanceId)}\"";
-                if (!string.IsNullOrEmpty(opt4.Class)) cmdLine += $" /class \"{Sanitize(opt4.Class)}\"";
-                if (!string.IsNullOrEmpty(opt4.Problem)) cmdLine += $" /problem \"{Sanitize(opt4.Problem)}\"";
-                if (opt4.Ids) cmdLine += " /ids";
-                if (opt4.Relations) cmdLine += " /relations";
-                if (opt4.Drivers) cmdLine += " /drivers";
+                if (!string.IsNullOrEmpty(enumDevices.InstanceId)) cmdLine += $" /instanceid \"{Sanitize(enumDevices.InstanceId)}\"";
+                if (!string.IsNullOrEmpty(enumDevices.Class)) cmdLine += $" /class \"{Sanitize(enumDevices.Class)}\"";
+                if (!string.IsNullOrEmpty(enumDevices.Problem)) cmdLine += $" /problem \"{Sanitize(enumDevices.Problem)}\"";
+                if (enumDevices.Ids) cmdLine += " /ids";
+                if (enumDevices.Relations) cmdLine += " /relations";
+                if (enumDevices.Drivers) cmdLine += " /drivers";
             }
-            else if (obj is ScanOptions opt6)
+            else if (obj is ScanOptions scan)
             {
-                cmdLine = $"/scan-devices";
-                if (!string.IsNullOrEmpty(opt6.InstanceId)) cmdLine += $" /instanceid \"{Sanitize(opt6.InstanceId)}\"";
-                if (opt6.Async) cmdLine += " /async";
+                cmdLine = "/scan-devices";
+                if (!string.IsNullOrEmpty(scan.InstanceId)) cmdLine += $" /instanceid \"{Sanitize(scan.InstanceId)}\"";
+                if (scan.Async) cmdLine += " /async";
             }
 
             WriteLine($"Running command: PnpUtil.exe {cmdLine}");
@@ -194,7 +194,7 @@ namespace ZalreRia.BritezaHardwareService
             return value?.Replace("\"", string.Empty);
         }
 
-        static void ErrExit(IEnumerable<Error> obj)
+        static void ErrExit(IEnumerable<Error> errors)
         {
             WriteLine("Error parsing command options");
             // Prints 1 as the last line in the same form as a PnpUtil exit code, but the process
