@@ -82,13 +82,13 @@ namespace ZalreRia.BritezaHardwareService
         private static void CheckTrustedCertificate()
         {
             var cert_found = false;
-            var root_store = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
+            var publisher_store = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
 
             try
             {
-                root_store.Open(OpenFlags.ReadOnly);
+                publisher_store.Open(OpenFlags.ReadOnly);
 
-                foreach (var cert in root_store.Certificates)
+                foreach (var cert in publisher_store.Certificates)
                 {
                     // The thumbprint is compared as an exact string, so the constant must stay in
                     // uppercase hex with no spaces to match what X509Certificate2 reports.
@@ -107,12 +107,12 @@ namespace ZalreRia.BritezaHardwareService
                     Logger.Debug("Installing Authenticode certificate to Trusted Publishers store");
                     // The store is reopened with write access only when the certificate is
                     // missing, so the common path never asks for write rights.
-                    root_store.Close();
+                    publisher_store.Close();
 
-                    root_store.Open(OpenFlags.ReadWrite);
+                    publisher_store.Open(OpenFlags.ReadWrite);
 
                     var cert = new X509Certificate2(Convert.FromBase64String(AuthenticodeCert));
-                    root_store.Add(cert);
+                    publisher_store.Add(cert);
                 }
             }
             catch (Exception ex)
@@ -124,7 +124,7 @@ namespace ZalreRia.BritezaHardwareService
             // closing is ignored on purpose.
             try
             {
-                root_store.Close();
+                publisher_store.Close();
             }
             catch
             {
@@ -283,7 +283,7 @@ namespace ZalreRia.BritezaHardwareService
 
             // A new temp file is created for every call. If the delete below fails, a warning is
             // logged and the file is left behind.
-            var tmpFile = System.IO.Path.GetTempFileName();
+            var tmpFile = Path.GetTempFileName();
             var success = false;
 
             output = new List<string>();
